@@ -62,7 +62,7 @@ namespace Dimmer_Updater
 
                 foreach (var file in sourceDir.GetFiles("*", SearchOption.AllDirectories))
                 {
-                    var rootPath = Path.Combine(appDir, file.DirectoryName.Replace(tmpDir, "").Trim('\\'));
+                    var rootPath = Path.Combine(appDir, file.DirectoryName.Replace(tmpDir, "").Trim(Path.DirectorySeparatorChar));
                     Directory.CreateDirectory(rootPath);
                     file.MoveTo(Path.Combine(rootPath, file.Name));
                 }

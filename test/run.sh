@@ -30,11 +30,12 @@ value()
 
 # An update: the running player is stopped, todelete is applied, tmp's files are moved in,
 # the uninstall key is written, the icon cache is refreshed and the player is started.
-mkdir -p "$app/sub" "$tmp" "$key"
+mkdir -p "$app/sub" "$tmp/plugins" "$key"
 cp "$app/Dimmer.exe" "$tmp/Dimmer.exe"
 echo old > "$app/sub/old.txt"
 echo keep > "$work/outside.txt"
 echo new > "$tmp/new.txt"
+echo dll > "$tmp/plugins/new.dll"
 printf 'Dimmer.exe\r\nsub/old.txt\r\n../outside.txt\r\n' > "$tmp/todelete"
 cp /bin/sleep "$work/Dimmer"
 {
@@ -49,6 +50,8 @@ check "the running Dimmer is killed" test $? -eq 137
 check "a listed file is deleted with its emptied folder" test ! -e "$app/sub"
 check "a listed file outside the app folder stays" test -f "$work/outside.txt"
 check "a new file lands in the app folder" test "$(cat "$app/new.txt")" = new
+check "a new file in a subfolder lands in the app folder" test -f "$app/plugins/new.dll"
+check "a new file in a subfolder stays off the filesystem root" test ! -e /plugins/new.dll
 check "tmp is removed" test ! -e "$tmp"
 check "DisplayVersion is the player's version" test "$(value DisplayVersion)" = "$version"
 check "InstallDate is today" test "$(value InstallDate)" = "$(date +%Y%m%d)"
