@@ -52,7 +52,7 @@ namespace Dimmer_Updater
                         {
                             toDeleteTemp.Delete();
                         }
-                        if (!Directory.EnumerateFileSystemEntries(parent.FullName).Any())
+                        if (parent.Exists && !Directory.EnumerateFileSystemEntries(parent.FullName).Any())
                         {
                             parent.Delete();
                         }
@@ -64,6 +64,7 @@ namespace Dimmer_Updater
                 {
                     var rootPath = Path.Combine(appDir, file.DirectoryName.Replace(tmpDir, "").Trim(Path.DirectorySeparatorChar));
                     Directory.CreateDirectory(rootPath);
+                    File.Delete(Path.Combine(rootPath, file.Name));
                     file.MoveTo(Path.Combine(rootPath, file.Name));
                 }
 

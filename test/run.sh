@@ -33,10 +33,11 @@ value()
 mkdir -p "$app/sub" "$tmp/plugins" "$key"
 cp "$app/Dimmer.exe" "$tmp/Dimmer.exe"
 echo old > "$app/sub/old.txt"
+echo old > "$app/new.txt"
 echo keep > "$work/outside.txt"
 echo new > "$tmp/new.txt"
 echo dll > "$tmp/plugins/new.dll"
-printf 'Dimmer.exe\r\nsub/old.txt\r\n../outside.txt\r\n' > "$tmp/todelete"
+printf 'Dimmer.exe\r\nsub/old.txt\r\n../outside.txt\r\ngone/old.txt\r\n' > "$tmp/todelete"
 cp /bin/sleep "$work/Dimmer"
 {
     "$work/Dimmer" 60 &
@@ -49,7 +50,7 @@ cp /bin/sleep "$work/Dimmer"
 check "the running Dimmer is killed" test $? -eq 137
 check "a listed file is deleted with its emptied folder" test ! -e "$app/sub"
 check "a listed file outside the app folder stays" test -f "$work/outside.txt"
-check "a new file lands in the app folder" test "$(cat "$app/new.txt")" = new
+check "a new file replaces the app folder's copy" test "$(cat "$app/new.txt")" = new
 check "a new file in a subfolder lands in the app folder" test -f "$app/plugins/new.dll"
 check "a new file in a subfolder stays off the filesystem root" test ! -e /plugins/new.dll
 check "tmp is removed" test ! -e "$tmp"
