@@ -73,7 +73,11 @@ namespace Dimmer_Updater
                 UpdateRegistry();
                 ClearIconsCache();
             }
-            catch { }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine(e.Message);
+                Environment.ExitCode = 1;
+            }
             OpenPlayer();
         }
 
@@ -151,7 +155,7 @@ namespace Dimmer_Updater
             try
             {
                 Process.Start(Path.Combine(appDir, "Dimmer.exe"));
-                Environment.Exit(0);
+                Environment.Exit(Environment.ExitCode);
             }
             catch { }
         }

@@ -22,6 +22,7 @@ check()
 run()
 {
     out=$(PATH="$root/stubs:$PATH" mono "$app/Dimmer Updater.exe" 2>&1)
+    status=$?
 }
 value()
 {
@@ -59,6 +60,7 @@ check "InstallDate is today" test "$(value InstallDate)" = "$(date +%Y%m%d)"
 check "EstimatedSize is the app folder's KB" test "$(value EstimatedSize)" = $(( ($(find "$app" -type f -printf '%s+') 0) / 1024 ))
 check "the icon cache is refreshed" grep -qx "ie4uinit -show: icon cache refreshed" <<< "$out"
 check "the player is started" grep -qx "Dimmer $version started" <<< "$out"
+check "an applied update exits 0" test $status -eq 0
 
 # No update: the app folder stays as it was and only the player is started.
 before=$(ls -lR "$app")
@@ -74,6 +76,14 @@ echo next > "$tmp/next.txt"
 run
 check "an update with no key is applied" test -f "$app/next.txt"
 check "an update with no key makes no key" test ! -e "$key"
+
+# An update that can't be moved in: the failure is reported and the player is still started.
+echo file > "$app/data"
+mkdir -p "$tmp/data"
+echo x > "$tmp/data/x.txt"
+run
+check "a failed update exits 1" test $status -eq 1
+check "a failed update still starts the player" grep -qx "Dimmer $version started" <<< "$out"
 
 echo "$passed passed, $failed failed"
 [ $failed -eq 0 ]
