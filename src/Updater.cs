@@ -166,6 +166,7 @@ namespace Dimmer_Updater
             foreach (var process in processes)
             {
                 process.Kill();
+                process.WaitForExit();
             }
             Thread.Sleep(50);
         }
