@@ -91,7 +91,7 @@ namespace Dimmer_Updater
                 {
                     key.SetValue(VersionRegistryKey, FileVersionInfo.GetVersionInfo(Path.Combine(appDir, "Dimmer.exe")).ProductVersion, RegistryValueKind.String);
                     key.SetValue(InstallDateRegistryKey, DateTime.Now.ToString("yyyyMMdd"), RegistryValueKind.String);
-                    key.SetValue(EstimatedSizeRegistryKey, Math.Floor((decimal)(GetDirectorySize(appDir) / 1024)), RegistryValueKind.DWord);
+                    key.SetValue(EstimatedSizeRegistryKey, GetDirectorySize(appDir) / 1024, RegistryValueKind.DWord);
                 }
             }
             catch { }
