@@ -101,16 +101,12 @@ namespace Dimmer_Updater
         {
             try
             {
-                Process p = new Process();
-                ProcessStartInfo info = new ProcessStartInfo()
+                Process.Start(new ProcessStartInfo()
                 {
                     WindowStyle = ProcessWindowStyle.Hidden,
                     FileName = "ie4uinit.exe",
                     Arguments = "-show"
-                };
-                p.StartInfo = info;
-                p.Start();
-
+                });
             }
             catch { }
         }
