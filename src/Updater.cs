@@ -42,15 +42,15 @@ namespace Dimmer_Updater
                 {
                     foreach (var file in ReadFromTextFile(toDeleteFile.FullName).Trim().Split('\n').ToList())
                     {
-                        var toDeleteTemp = new FileInfo(Path.Combine(appDir, file.Trim()));
-                        if (!IsInAppDir(toDeleteTemp.FullName))
+                        var listedFile = new FileInfo(Path.Combine(appDir, file.Trim()));
+                        if (!IsInAppDir(listedFile.FullName))
                         {
                             continue;
                         }
-                        var parent = toDeleteTemp.Directory;
-                        if (toDeleteTemp.Exists)
+                        var parent = listedFile.Directory;
+                        if (listedFile.Exists)
                         {
-                            toDeleteTemp.Delete();
+                            listedFile.Delete();
                         }
                         if (parent.Exists && !Directory.EnumerateFileSystemEntries(parent.FullName).Any())
                         {
