@@ -40,7 +40,7 @@ namespace Dimmer_Updater
 
                 if (toDeleteFile.Exists)
                 {
-                    foreach (var file in ReadFromTextFile(toDeleteFile.FullName).Trim().Split('\n').ToList())
+                    foreach (var file in ReadFromTextFile(toDeleteFile.FullName).Trim().Split('\n'))
                     {
                         var listedFile = new FileInfo(Path.Combine(appDir, file.Trim()));
                         if (!IsInAppDir(listedFile.FullName))
